@@ -1,0 +1,29 @@
+using Velvovan.Core.Models;
+
+namespace Velvovan.Core.Services;
+
+/// <summary>
+/// Generates structured trajectory summaries from completed conversations using an LLM.
+/// </summary>
+public interface IConversationSummarizer
+{
+    /// <summary>
+    /// Summarize a completed conversation into a structured trajectory.
+    /// </summary>
+    Task<ConversationSummaryResult> SummarizeAsync(
+        List<Turn> turns,
+        CancellationToken ct = default);
+
+    /// <summary>Fast single-turn intent/topic/expertise analysis.</summary>
+    Task<LlmTurnAnalysis> AnalyzeTurnAsync(string content, CancellationToken ct = default);
+
+    /// <summary>
+    /// Take accumulated insights from a topic's trajectories and synthesize
+    /// them into one clean, up-to-date understanding.
+    /// </summary>
+    Task<string> SynthesizeTopicKnowledgeAsync(
+        string topic,
+        List<string> insights,
+        List<string> summaries,
+        CancellationToken ct = default);
+}
