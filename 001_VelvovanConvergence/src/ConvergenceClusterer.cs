@@ -128,7 +128,7 @@ public static class ConvergenceClusterer
                 AverageEdgeSimilarity = clusterEdges.Count == 0
                     ? 0f
                     : clusterEdges.Average(e => e.Similarity),
-                HasActiveMember = members.Any(m => m.Status == TrajectoryStatus.Live),
+                HasActiveMember = members.Any(m => m.Status == TrajectoryStatus.Active),
                 HasCompletedMember = members.Any(m => m.Status == TrajectoryStatus.Completed)
             });
         }

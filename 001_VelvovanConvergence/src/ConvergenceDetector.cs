@@ -302,10 +302,10 @@ public class ConvergenceDetector
         float entrySimilarity,
         float destinationSimilarity)
     {
-        // The rules run in order and the first match wins. Two trajectories still in Analysis are
-        // always ActiveCollision, whatever their scores.
-        var bothActive = a.Status == TrajectoryStatus.Analysis && b.Status == TrajectoryStatus.Analysis;
-        var oneResolved = a.Status == TrajectoryStatus.Resolved || b.Status == TrajectoryStatus.Resolved;
+        // The rules run in order and the first match wins. Two trajectories still Active (in
+        // analysis) are always ActiveCollision, whatever their scores.
+        var bothActive = a.Status == TrajectoryStatus.Active && b.Status == TrajectoryStatus.Active;
+        var oneResolved = a.Status == TrajectoryStatus.Completed || b.Status == TrajectoryStatus.Completed;
 
         if (bothActive) return ConvergenceType.ActiveCollision;
         // Destination similarity must be strictly above 0.8, so a pair at exactly the default

@@ -157,8 +157,8 @@ public class DuplicateDetector
         {
             if (match.Id == currentTrajectory.Id) continue;             // Not self
             if (match.Embedding is null) continue;
-            // Only Resolved trajectories count; Analysis and any other status are dropped.
-            if (match.Status != TrajectoryStatus.Resolved) continue;    // Historic only
+            // Only Completed (resolved) trajectories count; Active and any other status are dropped.
+            if (match.Status != TrajectoryStatus.Completed) continue;    // Historic only
 
             var similarity = CosineSimilarity(currentTrajectory.Embedding, match.Embedding);
             if (similarity < _duplicateThreshold) continue;

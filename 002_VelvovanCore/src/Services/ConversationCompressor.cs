@@ -317,7 +317,7 @@ public class ConversationCompressor
         float avgExpertise, List<string> keyInsights)
     {
         // The component caps add up to 1.0 (0.25 + 0.20 + 0.20 + 0.20 + 0.15). For example, 8
-        // turns with 2 topics, 1 explanation, 2 insights and expertise 0.6 gives 0.25 + 0.16 +
+        // turns with 2 topics, 1 clarification, 2 insights and expertise 0.6 gives 0.25 + 0.16 +
         // 0.08 + 0.12 + 0.09 = 0.70.
         var score = 0f;
 
@@ -327,12 +327,12 @@ public class ConversationCompressor
         // 2. Topic diversity: 0–0.20 (saturates at 3 topics)
         score += Math.Min(topics.Count * 0.08f, 0.20f);
 
-        // 3. Substantive intents (Explanation, Correction): 0–0.20
+        // 3. Substantive intents (Clarification, Correction): 0–0.20
         var substantiveIntents = conversation.Turns.Count(t =>
-            t.Intent == TurnIntent.Explanation ||
+            t.Intent == TurnIntent.Clarification ||
             t.Intent == TurnIntent.Correction);
         // Counts intents on every turn, not just user turns, so assistant turns labelled
-        // Explanation or Correction raise the score.
+        // Clarification or Correction raise the score.
         score += Math.Min(substantiveIntents * 0.08f, 0.20f);
 
         // 4. Key insights from LLM analysis: 0–0.20 (saturates at 4 insights)

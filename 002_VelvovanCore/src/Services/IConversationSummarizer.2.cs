@@ -5,15 +5,8 @@ namespace Velvovan.Core.Services;
 /// <summary>
 /// Generates structured trajectory summaries from completed conversations using an LLM.
 /// </summary>
-public interface IConversationSummarizer
+public partial interface IConversationSummarizer
 {
-    /// <summary>
-    /// Summarize a completed conversation into a structured trajectory.
-    /// </summary>
-    Task<ConversationSummaryResult> SummarizeAsync(
-        List<Turn> turns,
-        CancellationToken ct = default);
-
     /// <summary>Fast single-turn intent/topic/expertise analysis.</summary>
     Task<LlmTurnAnalysis> AnalyzeTurnAsync(string content, CancellationToken ct = default);
 

@@ -6,9 +6,10 @@ namespace Velvovan.Core.Services;
 /// LLM-based conversation content summarization.
 /// A focused pass that produces summary + key insights.
 /// </summary>
-public interface IConversationSummarizer
+public partial interface IConversationSummarizer
 {
     /// <summary>
+    /// Summarize a completed conversation into a structured trajectory.
     /// Implementations receive the full turn list; the compressor calls this only when there are at
     /// least two turns.
     /// </summary>
