@@ -63,3 +63,16 @@ public static class Conversations
         return conversation;
     }
 }
+
+public static class Trajectories
+{
+    public static CompressedTrajectory Make(string orgId, string teamId, float[] embedding,
+        TrajectoryStatus status = TrajectoryStatus.Completed, params string[] topics) => new()
+    {
+        Org = new OrganizationContext { OrgId = orgId, TeamId = teamId, UserId = teamId + "-user" },
+        Embedding = embedding,
+        Status = status,
+        TopicSequence = [.. topics],
+        DestinationTopic = topics.LastOrDefault(),
+    };
+}

@@ -138,10 +138,11 @@ public class LocalTrajectoryRepository : ITrajectoryRepository
     {
         var traj = await _store.LoadAsync(trajectoryId, ct);
         if (traj == null) return;
-        // The stored copy is overwritten, but the vector index is not touched, so status changes
-        // do not alter search membership.
+        // The stored file and its cached copy are rewritten in place, so no second index entry is
+        // added; the vector index is not touched, so status changes do not alter search
+        // membership.
         traj.Status = status;
-        await _store.StoreAsync(traj, ct);
+        await _store.UpdateAsync(traj, ct);
     }
 
     // Index initialization is serialized: the first caller loads the snapshot

@@ -63,8 +63,8 @@ public class OrgSettingsStore
                     : $"{settings.WorkItemConfig.BaseUrl.TrimEnd('/')}/jira/software/projects/{settings.WorkItemConfig.ProjectKey}/board",
             WorkItemPlatform.GitHubIssues =>
                 workItemId != null
-                    ? $"{settings.WorkItemConfig.BaseUrl.TrimEnd('/')}/issues/{workItemId}"
-                    : $"{settings.WorkItemConfig.BaseUrl.TrimEnd('/')}/issues",
+                    ? $"{settings.WorkItemConfig.BaseUrl.TrimEnd('/')}/{settings.WorkItemConfig.ProjectKey}/issues/{workItemId}"
+                    : $"{settings.WorkItemConfig.BaseUrl.TrimEnd('/')}/{settings.WorkItemConfig.ProjectKey}/issues",
             _ => string.Empty
         };
     }
