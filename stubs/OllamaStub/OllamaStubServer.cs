@@ -95,6 +95,9 @@ public sealed class OllamaStubServer : IDisposable
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(body, JsonOptions);
         response.StatusCode = status;
+        // Each answer closes its connection: the listener's reuse of a connection after a chunked
+        // request body sometimes cut the next response short.
+        response.KeepAlive = false;
         response.ContentType = "application/json";
         response.ContentLength64 = bytes.Length;
         await response.OutputStream.WriteAsync(bytes);
