@@ -368,16 +368,19 @@ public sealed class HnswVectorIndex : IVectorIndex
                 {
                     // Tombstones still take a slot, so stored neighbor indices map to the same
                     // positions on load. Live nodes write their id length here, which is never
-                    // negative.
+                    // negative. Their neighbor lists follow, so a search can still pass through
+                    // them after a reload.
                     writer.Write(-1); // tombstone marker
-                    continue;
                 }
-                var idBytes = Encoding.UTF8.GetBytes(node.Id);
-                writer.Write(idBytes.Length);
-                writer.Write(idBytes);
-                writer.Write(node.Layer);
-                writer.Write(node.Vector.Length);
-                for (int i = 0; i < node.Vector.Length; i++) writer.Write(node.Vector[i]);
+                else
+                {
+                    var idBytes = Encoding.UTF8.GetBytes(node.Id);
+                    writer.Write(idBytes.Length);
+                    writer.Write(idBytes);
+                    writer.Write(node.Layer);
+                    writer.Write(node.Vector.Length);
+                    for (int i = 0; i < node.Vector.Length; i++) writer.Write(node.Vector[i]);
+                }
                 writer.Write(node.Neighbors.Length);
                 for (int l = 0; l < node.Neighbors.Length; l++)
                 {
@@ -419,19 +422,20 @@ public sealed class HnswVectorIndex : IVectorIndex
             for (int i = 0; i < count; i++)
             {
                 var tag = reader.ReadInt32();
-                if (tag < 0)
+                // Reloaded tombstones keep the empty default vector and are never added to
+                // _idToNode; their neighbor lists are read like a live node's.
+                var id = string.Empty;
+                var layer = 0;
+                var vector = Array.Empty<float>();
+                if (tag >= 0)
                 {
-                    // Reloaded tombstones keep the empty default vector and are never added to
-                    // _idToNode.
-                    _nodes.Add(new Node { Deleted = true });
-                    continue;
+                    var idBytes = reader.ReadBytes(tag);
+                    id = Encoding.UTF8.GetString(idBytes);
+                    layer = reader.ReadInt32();
+                    var vectorLen = reader.ReadInt32();
+                    vector = new float[vectorLen];
+                    for (int j = 0; j < vectorLen; j++) vector[j] = reader.ReadSingle();
                 }
-                var idBytes = reader.ReadBytes(tag);
-                var id = Encoding.UTF8.GetString(idBytes);
-                var layer = reader.ReadInt32();
-                var vectorLen = reader.ReadInt32();
-                var vector = new float[vectorLen];
-                for (int j = 0; j < vectorLen; j++) vector[j] = reader.ReadSingle();
                 var neighborLayers = reader.ReadInt32();
                 var neighbors = new List<int>[neighborLayers];
                 for (int l = 0; l < neighborLayers; l++)
@@ -448,10 +452,10 @@ public sealed class HnswVectorIndex : IVectorIndex
                     Vector = vector,
                     Layer = layer,
                     Neighbors = neighbors,
-                    Deleted = false,
+                    Deleted = tag < 0,
                 };
                 // The key is set before Add, so the mapped index is the new node's position.
-                _idToNode[id] = _nodes.Count;
+                if (tag >= 0) _idToNode[id] = _nodes.Count;
                 _nodes.Add(node);
             }
         }
