@@ -4,7 +4,7 @@ namespace Velvovan.Convergence;
 
 /// <summary>
 /// Groups the output of <see cref="ConvergenceDetector"/> and
-/// <see cref="LiveOverlapDetector"/> into connected clusters so a
+/// <see cref="DuplicateDetector"/> (active overlaps, historic answers) into connected clusters so a
 /// streak of related sessions shows up as one group rather than
 /// a quadratic sweep of pairs.
 /// </summary>
