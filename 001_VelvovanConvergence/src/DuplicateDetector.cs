@@ -157,7 +157,7 @@ public class DuplicateDetector
         {
             if (match.Id == currentTrajectory.Id) continue;             // Not self
             if (match.Embedding is null) continue;
-            // Only Completed (resolved) trajectories count; Active and any other status are dropped.
+            // Only Completed (resolved) trajectories count; Active and other statuses are dropped.
             if (match.Status != TrajectoryStatus.Completed) continue;    // Historic only
 
             var similarity = CosineSimilarity(currentTrajectory.Embedding, match.Embedding);
