@@ -15,11 +15,7 @@ public class ConvergenceTests
     }
 
     private static async Task<ConvergenceDetector> Detector(TempFolder dir, params CompressedTrajectory[] trajectories)
-    {
-        var repository = new LocalTrajectoryRepository(new TrajectoryStore(dir.Path));
-        foreach (var t in trajectories) await repository.StoreAsync(t);
-        return new ConvergenceDetector(repository, new FakeEmbeddingService());
-    }
+        => new(await Trajectories.StoreAllAsync(dir, trajectories), new FakeEmbeddingService());
 
     [Fact]
     public async Task Detect_FindsCrossTeamPairsThatStartApartAndEndTogether()

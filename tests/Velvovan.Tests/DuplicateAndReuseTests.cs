@@ -8,13 +8,6 @@ public class DuplicateAndReuseTests
 {
     private static readonly FakeEmbeddingService Embeddings = new();
 
-    private static async Task<LocalTrajectoryRepository> StoreAll(TempFolder dir, params CompressedTrajectory[] trajectories)
-    {
-        var repository = new LocalTrajectoryRepository(new TrajectoryStore(dir.Path));
-        foreach (var t in trajectories) await repository.StoreAsync(t);
-        return repository;
-    }
-
     [Fact]
     public async Task CheckForDuplicatesAsync_FindsTheSameQuestionWithinTheOrg()
     {
@@ -24,7 +17,7 @@ public class DuplicateAndReuseTests
         var same = Trajectories.Make("acme", "beta", await Embeddings.GetEmbeddingAsync(query));
         var unrelated = Trajectories.Make("acme", "gamma", await Embeddings.GetEmbeddingAsync("kubernetes pod scheduling quotas"));
         var otherOrg = Trajectories.Make("globex", "beta", same.Embedding!);
-        var repository = await StoreAll(dir, same, unrelated, otherOrg);
+        var repository = await Trajectories.StoreAllAsync(dir, same, unrelated, otherOrg);
 
         var report = await new DuplicateDetector(repository, Embeddings).CheckForDuplicatesAsync(conversation, "acme");
 
@@ -46,7 +39,7 @@ public class DuplicateAndReuseTests
         var completed = Trajectories.Make("acme", "beta", [1, 0], TrajectoryStatus.Completed);
         var below = Trajectories.Make("acme", "beta", [1, 1.01f], TrajectoryStatus.Active);
         var otherOrg = Trajectories.Make("globex", "beta", [1, 0], TrajectoryStatus.Active);
-        var repository = await StoreAll(dir, current, atThreshold, sameTeam, completed, below, otherOrg);
+        var repository = await Trajectories.StoreAllAsync(dir, current, atThreshold, sameTeam, completed, below, otherOrg);
 
         var overlaps = await new DuplicateDetector(repository, Embeddings, threshold).CheckForActiveOverlapsAsync(current, "acme");
 
@@ -67,7 +60,7 @@ public class DuplicateAndReuseTests
         var active = Trajectories.Make("acme", "beta", [1, 0], TrajectoryStatus.Active);
         var far = Trajectories.Make("acme", "gamma", [0, 1], TrajectoryStatus.Completed);
         var otherOrg = Trajectories.Make("globex", "beta", [1, 0], TrajectoryStatus.Completed);
-        var repository = await StoreAll(dir, current, crossTeam, sameTeam, active, far, otherOrg);
+        var repository = await Trajectories.StoreAllAsync(dir, current, crossTeam, sameTeam, active, far, otherOrg);
 
         var answers = await new DuplicateDetector(repository, Embeddings).CheckForHistoricAnswersAsync(current, "acme");
 
@@ -91,7 +84,7 @@ public class DuplicateAndReuseTests
         }
         var beta = Make("acme", "beta", TrajectoryStatus.Completed, 4);
         var gamma = Make("acme", "gamma", TrajectoryStatus.Completed, 6);
-        var repository = await StoreAll(dir, beta, gamma,
+        var repository = await Trajectories.StoreAllAsync(dir, beta, gamma,
             Make("acme", "beta", TrajectoryStatus.Active, 9),
             Make("acme", "alpha", TrajectoryStatus.Completed, 9),
             Make("globex", "beta", TrajectoryStatus.Completed, 9),
@@ -116,7 +109,7 @@ public class DuplicateAndReuseTests
             return t;
         }
         var longest = Make("gamma", [1, 0.1f], 7, tags: ["x", "y"]);
-        var repository = await StoreAll(dir,
+        var repository = await Trajectories.StoreAllAsync(dir,
             Make("beta", [1, 0], 3, tags: "x"), longest, Make("beta", [1, 0.2f], 2),
             Make("alpha", [0, 1], 5), Make("alpha", [1, 0], 5, TrajectoryStatus.Active));
 

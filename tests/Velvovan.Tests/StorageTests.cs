@@ -50,11 +50,10 @@ public class StorageTests
     public async Task Repository_StoresLoadsScopesSearchesAndReloadsAfterFlush()
     {
         using var dir = new TempFolder();
-        var repository = new LocalTrajectoryRepository(new TrajectoryStore(dir.Path));
         var alpha = Trajectories.Make("acme", "alpha", [1, 0, 0], TrajectoryStatus.Active);
         var beta = Trajectories.Make("acme", "beta", [0.9f, 0.1f, 0], TrajectoryStatus.Completed);
         var other = Trajectories.Make("globex", "alpha", [1, 0, 0], TrajectoryStatus.Active);
-        foreach (var t in new[] { alpha, beta, other }) await repository.StoreAsync(t);
+        var repository = await Trajectories.StoreAllAsync(dir, alpha, beta, other);
 
         Assert.Equal(alpha.Id, (await repository.LoadAsync(alpha.Id))!.Id);
         Assert.Equal(3, (await repository.LoadAllAsync()).Count);
@@ -79,9 +78,8 @@ public class StorageTests
     public async Task Repository_UpdateStatusKeepsOneCopyOfTheTrajectory()
     {
         using var dir = new TempFolder();
-        var repository = new LocalTrajectoryRepository(new TrajectoryStore(dir.Path));
-        var stored = new float[][] { [1, 0], [0, 1], [1, 1] }.Select(e => Trajectories.Make("acme", "alpha", e)).ToList();
-        foreach (var t in stored) await repository.StoreAsync(t);
+        var stored = new float[][] { [1, 0], [0, 1], [1, 1] }.Select(e => Trajectories.Make("acme", "alpha", e)).ToArray();
+        var repository = await Trajectories.StoreAllAsync(dir, stored);
         await repository.LoadAllAsync();
 
         await repository.UpdateStatusAsync(stored[0].Id, TrajectoryStatus.Archived);

@@ -75,4 +75,14 @@ public static class Trajectories
         TopicSequence = [.. topics],
         DestinationTopic = topics.LastOrDefault(),
     };
+
+    /// <summary>
+    /// A repository over a store in <paramref name="dir"/>, holding the given trajectories.
+    /// </summary>
+    public static async Task<LocalTrajectoryRepository> StoreAllAsync(TempFolder dir, params CompressedTrajectory[] trajectories)
+    {
+        var repository = new LocalTrajectoryRepository(new TrajectoryStore(dir.Path));
+        foreach (var t in trajectories) await repository.StoreAsync(t);
+        return repository;
+    }
 }
