@@ -70,7 +70,8 @@ public class AnswerReuseService
             });
         }
 
-        var bestCost = reusable.Sum(r => r.TurnCount);
+        // Reusing the most similar answer saves the turns that answer took.
+        var bestCost = reusable.OrderByDescending(r => r.Similarity).Select(r => r.TurnCount).FirstOrDefault();
 
         return new ReuseReport
         {

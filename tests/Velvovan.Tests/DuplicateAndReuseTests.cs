@@ -83,7 +83,8 @@ public class DuplicateAndReuseTests
             return t;
         }
         var beta = Make("acme", "beta", TrajectoryStatus.Completed, 4);
-        var gamma = Make("acme", "gamma", TrajectoryStatus.Completed, 6);
+        // Gamma's answer is less similar, so only beta's turns count as saved.
+        var gamma = Make("acme", "gamma", TrajectoryStatus.Completed, 6, await Embeddings.GetEmbeddingAsync(question + " today"));
         var repository = await Trajectories.StoreAllAsync(dir, beta, gamma,
             Make("acme", "beta", TrajectoryStatus.Active, 9),
             Make("acme", "alpha", TrajectoryStatus.Completed, 9),
@@ -94,7 +95,7 @@ public class DuplicateAndReuseTests
 
         Assert.True(report.HasReusableAnswers);
         Assert.Equal(new[] { beta.Id, gamma.Id }.Order(), report.Answers.Select(a => a.TrajectoryId).Order());
-        Assert.Equal(10, report.EstimatedTurnsSaved);
+        Assert.Equal(4, report.EstimatedTurnsSaved);
         Assert.Equal(2, report.UniqueTeamsWithAnswers);
     }
 
