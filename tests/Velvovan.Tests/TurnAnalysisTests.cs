@@ -42,6 +42,9 @@ public class TurnAnalysisTests
         Assert.Equal(TurnIntent.Correction, Analyze("no, I meant the other one, can you explain?").Intent);
         Assert.Equal(TurnIntent.Clarification, Analyze("can you explain this?").Intent);
         Assert.Equal(TurnIntent.Acknowledgment, Analyze("thanks, what next?").Intent);
+        // "ok" and "yes" count only as whole words.
+        Assert.Equal(TurnIntent.Question, Analyze("Is the token broken?").Intent);
+        Assert.Equal(TurnIntent.TaskRequest, Analyze("build it like yesterday").Intent);
         Assert.Equal(TurnIntent.Exploration, Analyze("I wonder if we could build a faster parser for it").Intent);
         Assert.Equal(TurnIntent.TaskRequest, Analyze("please implement the parser for these long inputs?").Intent);
         Assert.Equal(TurnIntent.Question, Analyze("why is the parser slow for long inputs today").Intent);

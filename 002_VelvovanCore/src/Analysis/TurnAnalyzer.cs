@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Velvovan.Core.Models;
 using Velvovan.Core.Services;
 
@@ -245,15 +246,12 @@ public class TurnAnalyzer
         text.Contains("I don't understand", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Length limit keeps longer messages that only contain "ok" or "yes", e.g. "token", out of
-    /// this bucket.
+    /// Whole words only, so "token" or "yesterday" do not count; the length limit keeps longer
+    /// messages that merely contain "ok" or "yes" out of this bucket.
     /// </summary>
     private static bool IsAcknowledgment(string text) =>
-        text.Length < 30 && (
-            text.Contains("ok", StringComparison.OrdinalIgnoreCase) ||
-            text.Contains("thanks", StringComparison.OrdinalIgnoreCase) ||
-            text.Contains("got it", StringComparison.OrdinalIgnoreCase) ||
-            text.Contains("yes", StringComparison.OrdinalIgnoreCase));
+        text.Length < 30 &&
+            Regex.IsMatch(text, @"\b(ok|okay|thanks|got it|yes)\b", RegexOptions.IgnoreCase);
 
     private static bool IsExploration(string text) =>
         text.Contains("I wonder", StringComparison.OrdinalIgnoreCase) ||
