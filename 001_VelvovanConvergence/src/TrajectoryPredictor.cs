@@ -234,6 +234,8 @@ public class TrajectoryPredictor
         {
             // Find where in the stored trajectory the current topics last appear
             var matchPoint = FindMatchPoint(currentTopics, match.TopicSequence);
+            // A topic that recurs later in the same trajectory votes once, at its nearest place.
+            var voted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             // Everything after the match point is a prediction
             for (int i = matchPoint; i < match.TopicSequence.Count; i++)
@@ -243,6 +245,8 @@ public class TrajectoryPredictor
                 // visited topics are skipped too.
                 if (currentTopics.Contains(predictedTopic))
                     continue; // Don't predict what's already been visited recently
+                if (!voted.Add(predictedTopic))
+                    continue;
 
                 if (!votes.ContainsKey(predictedTopic))
                     votes[predictedTopic] = (0, 0f, 0);
