@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Velvovan.Convergence;
 using Velvovan.Core.Indexing;
 using Velvovan.Core.Models;
@@ -29,6 +30,19 @@ public class StorageTests
         var reopened = await new TrajectoryStore(dir.Path).LoadAllAsync();
         Assert.Equal(new[] { first.Id, second.Id }.Order(), reopened.Select(t => t.Id).Order());
         Assert.Equal("changed", reopened.Single(t => t.Id == first.Id).DestinationTopic);
+
+        // Threads storing at once into a store that has not yet read its large index each keep their
+        // entry, in memory and on disk.
+        for (int round = 0; round < 5; round++)
+        {
+            using var busy = new TempFolder();
+            await File.WriteAllTextAsync(Path.Combine(busy.Path, "_index.json"),
+                JsonSerializer.Serialize(Enumerable.Range(0, 1000).Select(i => new TrajectoryIndexEntry { Id = $"earlier-{i}" })));
+            var shared = new TrajectoryStore(busy.Path);
+            await Task.WhenAll(Enumerable.Range(0, 50).Select(_ => Task.Run(() => shared.StoreAsync(Trajectories.Make("acme", "gamma", [1, 1])))));
+            Assert.Equal(1050, await shared.CountAsync());
+            Assert.Equal(1050, await new TrajectoryStore(busy.Path).CountAsync());
+        }
     }
 
     [Fact]

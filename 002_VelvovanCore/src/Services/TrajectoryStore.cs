@@ -16,6 +16,7 @@ public class TrajectoryStore
     /// Loaded once from disk and then kept in memory; later index reads never go back to the file.
     /// </summary>
     private List<TrajectoryIndexEntry>? _index;
+    private readonly SemaphoreSlim _indexLock = new(1, 1);
     private readonly object _cacheLock = new();
     private List<CompressedTrajectory>? _allCache;
     /// <summary>
@@ -49,24 +50,34 @@ public class TrajectoryStore
 
         // The index is updated after the trajectory file is written, so a failure here leaves a
         // file that the index does not list.
-        var index = await LoadIndexAsync(ct);
-        index.Add(new TrajectoryIndexEntry
+        // One store at a time reads, extends and writes the shared index, so concurrent stores keep
+        // every entry.
+        await _indexLock.WaitAsync(ct);
+        try
         {
-            Id = trajectory.Id,
-            ConversationId = trajectory.ConversationId,
-            CreatedAt = trajectory.CreatedAt,
-            DestinationTopic = trajectory.DestinationTopic,
-            Tags = trajectory.Tags,
-            TopicSequence = trajectory.TopicSequence,
-            TurnCount = trajectory.TurnCount,
-            AverageExpertiseLevel = trajectory.AverageExpertiseLevel,
-            OrgId = trajectory.Org?.OrgId,
-            TeamId = trajectory.Org?.TeamId,
-            UserId = trajectory.Org?.UserId,
-            ProjectId = trajectory.Org?.ProjectId,
-            Status = trajectory.Status
-        });
-        await SaveIndexAsync(index, ct);
+            var index = await LoadIndexAsync(ct);
+            index.Add(new TrajectoryIndexEntry
+            {
+                Id = trajectory.Id,
+                ConversationId = trajectory.ConversationId,
+                CreatedAt = trajectory.CreatedAt,
+                DestinationTopic = trajectory.DestinationTopic,
+                Tags = trajectory.Tags,
+                TopicSequence = trajectory.TopicSequence,
+                TurnCount = trajectory.TurnCount,
+                AverageExpertiseLevel = trajectory.AverageExpertiseLevel,
+                OrgId = trajectory.Org?.OrgId,
+                TeamId = trajectory.Org?.TeamId,
+                UserId = trajectory.Org?.UserId,
+                ProjectId = trajectory.Org?.ProjectId,
+                Status = trajectory.Status
+            });
+            await SaveIndexAsync(index, ct);
+        }
+        finally
+        {
+            _indexLock.Release();
+        }
     }
 
     public async Task<CompressedTrajectory?> LoadAsync(string trajectoryId, CancellationToken ct = default)
