@@ -27,6 +27,7 @@ public class IndexTests
         Assert.Equal(3, index.Count);
         Assert.Equal(["c", "b"], index.Search([1, 0, 0], 3, id => id != "a").Select(m => m.Id));
         Assert.Empty(index.Search([1, 0, 0], 0));
+        Assert.Equal(["a", "c", "b"], index.Search([1, 0, 0], int.MaxValue).Select(m => m.Id));
 
         Assert.True(index.Remove("a"));
         Assert.False(index.Remove("a"));

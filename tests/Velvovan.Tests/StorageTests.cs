@@ -77,6 +77,7 @@ public class StorageTests
         // Scoped to acme, the identical globex vector never comes back.
         Assert.Equal([alpha.Id, beta.Id], (await repository.SearchSimilarAsync([1, 0, 0], 5, "acme")).Select(t => t.Id));
         Assert.Equal(3, (await repository.SearchSimilarAsync([1, 0, 0], 5)).Count);
+        Assert.Equal(2, (await repository.SearchSimilarAsync([1, 0, 0], int.MaxValue, "acme")).Count);
         Assert.Empty(await repository.SearchSimilarAsync([1, 0, 0], 5, "nobody"));
 
         await repository.UpdateStatusAsync(alpha.Id, TrajectoryStatus.Completed);

@@ -62,7 +62,7 @@ public sealed class BruteForceVectorIndex : IVectorIndex
         }
 
         // Maintain a sorted-descending list of up to topK entries via insertion.
-        var results = new List<VectorMatch>(topK + 1);
+        var results = new List<VectorMatch>(Math.Min(topK, snapshot.Length) + 1);
         foreach (var kv in snapshot)
         {
             if (filter != null && !filter(kv.Key)) continue;

@@ -197,7 +197,7 @@ public sealed class HnswVectorIndex : IVectorIndex
             var ef = Math.Max(_efSearch, topK);
             var candidates = SearchLayer(normalized, new[] { currEnter }, ef, 0);
 
-            var result = new List<VectorMatch>(topK);
+            var result = new List<VectorMatch>(Math.Min(topK, candidates.Count));
             // Deleted and filtered nodes are dropped after the beam, so the result can hold fewer
             // than topK matches.
             foreach (var c in candidates.OrderBy(x => x.Distance))

@@ -110,7 +110,7 @@ public class LocalTrajectoryRepository : ITrajectoryRepository
         // When scoping to an org, oversample via a fixed multiplier (4×); the
         // predicate skips other-tenant candidates.
         var overSample = allowedIds != null
-            ? Math.Max(topK * 4, 32)
+            ? (int)Math.Min(Math.Max(topK * 4L, 32), int.MaxValue)
             : topK;
 
         var matches = _index.Search(
@@ -118,7 +118,7 @@ public class LocalTrajectoryRepository : ITrajectoryRepository
             overSample,
             allowedIds == null ? null : id => allowedIds.Contains(id));
 
-        var results = new List<CompressedTrajectory>(topK);
+        var results = new List<CompressedTrajectory>(Math.Min(topK, matches.Count));
         foreach (var m in matches)
         {
             if (results.Count >= topK) break;
