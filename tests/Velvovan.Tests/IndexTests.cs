@@ -40,6 +40,8 @@ public class IndexTests
         Assert.True(loaded.TryLoad(stream));
         Assert.Equal(2, loaded.Count);
         Assert.Equal(["c", "b"], loaded.Search([1, 0, 0], 3).Select(m => m.Id));
+        loaded.Upsert("d", [1, 0, 0]);
+        Assert.Equal(["d", "c", "b"], loaded.Search([1, 0, 0], 3).Select(m => m.Id));
 
         loaded.Clear();
         Assert.Equal(0, loaded.Count);
