@@ -135,22 +135,24 @@ public sealed class BruteForceVectorIndex : IVectorIndex
         int version = br.ReadInt32();
         if (version != Version) throw new InvalidDataException($"Unsupported brute index version {version}");
         int count = br.ReadInt32();
+        // Entries are read before the index is touched, so a truncated stream throws and leaves
+        // the earlier data in place.
+        var loaded = new Dictionary<string, float[]>(StringComparer.Ordinal);
+        for (int i = 0; i < count; i++)
+        {
+            int idLen = br.ReadInt32();
+            var idBytes = br.ReadBytes(idLen);
+            var id = System.Text.Encoding.UTF8.GetString(idBytes);
+            int dims = br.ReadInt32();
+            var vec = new float[dims];
+            for (int d = 0; d < dims; d++) vec[d] = br.ReadSingle();
+            // Loaded vectors are stored as read, without normalising them again.
+            loaded[id] = vec;
+        }
         lock (_lock)
         {
-            // The index is cleared before any entries are read, so a truncated stream throws and
-            // leaves the index partly filled.
             _vectors.Clear();
-            for (int i = 0; i < count; i++)
-            {
-                int idLen = br.ReadInt32();
-                var idBytes = br.ReadBytes(idLen);
-                var id = System.Text.Encoding.UTF8.GetString(idBytes);
-                int dims = br.ReadInt32();
-                var vec = new float[dims];
-                for (int d = 0; d < dims; d++) vec[d] = br.ReadSingle();
-                // Loaded vectors are stored as read, without normalising them again.
-                _vectors[id] = vec;
-            }
+            foreach (var kv in loaded) _vectors[kv.Key] = kv.Value;
         }
         return true;
     }
