@@ -1,12 +1,5 @@
 namespace Velvovan.Core.Models;
 
-public enum TurnRole
-{
-    User,
-    Assistant,
-    System
-}
-
 /// <summary>
 /// PivotDeep and PivotBroad are never assigned by the keyword classifier.
 /// </summary>

@@ -1,5 +1,3 @@
-using Velvovan.Core.Models;
-
 namespace Velvovan.Core.Services;
 
 /// <summary>

@@ -10,11 +10,3 @@ public enum TrajectoryStatus
     Archived,
     Abandoned
 }
-
-public enum WorkItemPlatform
-{
-    None,
-    AzureDevOps,
-    Jira,
-    GitHubIssues
-}

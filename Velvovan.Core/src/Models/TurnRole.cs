@@ -1,0 +1,8 @@
+namespace Velvovan.Core.Models;
+
+public enum TurnRole
+{
+    User,
+    Assistant,
+    System
+}

@@ -1,0 +1,9 @@
+namespace Velvovan.Core.Models;
+
+public enum WorkItemPlatform
+{
+    None,
+    AzureDevOps,
+    Jira,
+    GitHubIssues
+}
