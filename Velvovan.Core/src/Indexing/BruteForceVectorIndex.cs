@@ -1,4 +1,4 @@
-using System.Collections.Concurrent;
+using System.Text;
 
 namespace Velvovan.Core.Indexing;
 
@@ -109,7 +109,7 @@ public sealed class BruteForceVectorIndex : IVectorIndex
     public void Save(Stream stream)
     {
         // leaveOpen keeps the caller's stream open after the writer is disposed.
-        using var bw = new BinaryWriter(stream, System.Text.Encoding.UTF8, leaveOpen: true);
+        using var bw = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true);
         // Holding the lock keeps the count and the entries that follow it in step.
         lock (_lock)
         {
@@ -118,7 +118,7 @@ public sealed class BruteForceVectorIndex : IVectorIndex
             bw.Write(_vectors.Count);
             foreach (var kv in _vectors)
             {
-                var idBytes = System.Text.Encoding.UTF8.GetBytes(kv.Key);
+                var idBytes = Encoding.UTF8.GetBytes(kv.Key);
                 bw.Write(idBytes.Length);
                 bw.Write(idBytes);
                 bw.Write(kv.Value.Length);
@@ -129,7 +129,7 @@ public sealed class BruteForceVectorIndex : IVectorIndex
 
     public bool TryLoad(Stream stream)
     {
-        using var br = new BinaryReader(stream, System.Text.Encoding.UTF8, leaveOpen: true);
+        using var br = new BinaryReader(stream, Encoding.UTF8, leaveOpen: true);
         // A wrong magic number returns false, but a wrong version throws.
         if (br.ReadUInt32() != Magic) return false;
         int version = br.ReadInt32();
@@ -142,7 +142,7 @@ public sealed class BruteForceVectorIndex : IVectorIndex
         {
             int idLen = br.ReadInt32();
             var idBytes = br.ReadBytes(idLen);
-            var id = System.Text.Encoding.UTF8.GetString(idBytes);
+            var id = Encoding.UTF8.GetString(idBytes);
             int dims = br.ReadInt32();
             var vec = new float[dims];
             for (int d = 0; d < dims; d++) vec[d] = br.ReadSingle();

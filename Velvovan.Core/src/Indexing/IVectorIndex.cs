@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.IO;
-
 namespace Velvovan.Core.Indexing;
 
 /// <summary>
@@ -21,12 +18,12 @@ public interface IVectorIndex
     /// <summary>
     /// The filter receives an id; ids it rejects are left out of the results.
     /// </summary>
-    IReadOnlyList<VectorMatch> Search(float[] query, int topK, System.Func<string, bool>? filter = null);
+    IReadOnlyList<VectorMatch> Search(float[] query, int topK, Func<string, bool>? filter = null);
     void Clear();
 
     /// <summary>Persist to <paramref name="stream"/> in the index's native on-disk format.</summary>
-    void Save(System.IO.Stream stream);
+    void Save(Stream stream);
 
     /// <summary>Load from <paramref name="stream"/>; returns false if the stream is not in this index's format.</summary>
-    bool TryLoad(System.IO.Stream stream);
+    bool TryLoad(Stream stream);
 }

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using Velvovan.Core.Models;
 using Velvovan.Core.Analysis;
 

@@ -218,5 +218,5 @@ public class TrajectoryIndexEntry
     /// <summary>
     /// Defaults to Completed when an older index entry has no status.
     /// </summary>
-    public Models.TrajectoryStatus Status { get; set; } = Models.TrajectoryStatus.Completed;
+    public TrajectoryStatus Status { get; set; } = TrajectoryStatus.Completed;
 }
