@@ -228,7 +228,7 @@ public class TrajectoryPredictor
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // For each matching trajectory, find where the overlap ends and what comes next
-        var votes = new Dictionary<string, (int count, float weightedCount, int avgTurnsAway)>(StringComparer.OrdinalIgnoreCase);
+        var votes = new Dictionary<string, (int count, float weightedCount, int totalTurnsAway)>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var match in topMatches)
         {
@@ -251,10 +251,9 @@ public class TrajectoryPredictor
                 if (!votes.ContainsKey(predictedTopic))
                     votes[predictedTopic] = (0, 0f, 0);
 
-                var (count, weighted, avgAway) = votes[predictedTopic];
-                // The third field holds a running sum of distances, not an average; it is divided
-                // by the vote count when results are built.
-                votes[predictedTopic] = (count + 1, weighted + 1f, avgAway + (i - matchPoint));
+                var (count, weighted, totalAway) = votes[predictedTopic];
+                // Distances are summed here and divided by the vote count when results are built.
+                votes[predictedTopic] = (count + 1, weighted + 1f, totalAway + (i - matchPoint));
             }
         }
 
@@ -266,7 +265,7 @@ public class TrajectoryPredictor
             {
                 Topic = kv.Key,
                 Probability = (float)kv.Value.count / topMatches.Count,
-                EstimatedTurnsAway = Math.Max(1, kv.Value.avgTurnsAway / Math.Max(1, kv.Value.count))
+                EstimatedTurnsAway = Math.Max(1, kv.Value.totalTurnsAway / Math.Max(1, kv.Value.count))
             })
             .ToList();
     }

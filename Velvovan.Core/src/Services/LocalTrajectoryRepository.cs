@@ -167,13 +167,11 @@ public class LocalTrajectoryRepository : ITrajectoryRepository
             // upserted again, so startup cost still scales with the store size.
             if (loaded)
             {
-                var knownIds = new HashSet<string>(StringComparer.Ordinal);
                 foreach (var t in all)
                 {
                     if (t.Embedding != null)
                     {
                         _index.Upsert(t.Id, t.Embedding);
-                        knownIds.Add(t.Id);
                     }
                 }
             }
