@@ -70,14 +70,15 @@ public class AnswerReuseService
             });
         }
 
+        var answers = reusable.OrderByDescending(r => r.Similarity).ToList();
         // Reusing the most similar answer saves the turns that answer took.
-        var bestCost = reusable.OrderByDescending(r => r.Similarity).Select(r => r.TurnCount).FirstOrDefault();
+        var bestCost = answers.Count > 0 ? answers[0].TurnCount : 0;
 
         return new ReuseReport
         {
             Question = question,
             HasReusableAnswers = reusable.Count > 0,
-            Answers = reusable.OrderByDescending(r => r.Similarity).ToList(),
+            Answers = answers,
             EstimatedTurnsSaved = bestCost,
             UniqueTeamsWithAnswers = reusable.Select(r => r.SourceTeamId).Distinct().Count()
         };
